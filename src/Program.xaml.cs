@@ -146,9 +146,9 @@ namespace UPDataHelper
             {
                 lock (LockerEffectTrd)
                 {
+                    SleepHelper helper = new SleepHelper();
                     for (int i = 0; i < NeedMoveOffset; i++)
                     {
-                        SleepHelper helper = new SleepHelper();
                         helper.SleepByLoop(new Random(Guid.NewGuid().GetHashCode()).Next(1, 5));
                         try
                         {
