@@ -116,7 +116,7 @@ namespace UPDataHelper
         }
         public void SetProcessBar(int Percent)
         {
-            double Rate = Convert.ToDouble(Convert.ToDouble(Percent) / 100);
+            double Rate = Convert.ToDouble(Percent) / 100;
             if (Rate > 1)
             {
                 Rate = 1;
