@@ -257,15 +257,15 @@ namespace UPDataHelper
 
         public static void StartProcess(string FilePath, string Args)
         {
-            var BarInfo = new ProcessStartInfo();
-            BarInfo.FileName = System.IO.Path.GetFileName(FilePath);
-            BarInfo.WindowStyle = ProcessWindowStyle.Normal;
-            BarInfo.WorkingDirectory = System.IO.Path.GetDirectoryName(FilePath) + "\\";
-            BarInfo.UseShellExecute = true;
-            BarInfo.Verb = "runas";
-            BarInfo.Arguments = Args;
-            var BarProcess = new Process() { StartInfo = BarInfo };
-            BarProcess.Start();
+            var StartInfo = new ProcessStartInfo();
+            StartInfo.FileName = System.IO.Path.GetFileName(FilePath);
+            StartInfo.WindowStyle = ProcessWindowStyle.Normal;
+            StartInfo.WorkingDirectory = System.IO.Path.GetDirectoryName(FilePath) + "\\";
+            StartInfo.UseShellExecute = true;
+            StartInfo.Verb = "runas";
+            StartInfo.Arguments = Args;
+            var NewProcess = new Process() { StartInfo = StartInfo };
+            NewProcess.Start();
         }
         public void SetInstallCaption(string Text)
         {
